@@ -1,0 +1,114 @@
+using NUnit.Framework;
+using System;
+using System.Linq;
+using System.Collections;
+using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Collections.Generic;
+
+namespace NUnit.Extensions
+{
+	public static class ObjectAssert
+	{
+		public static void AreValueEqual(object expected, object actual)
+		{
+			AreValueEqual(expected, actual, "");
+		}
+
+		public static void AreValueEqual(object expected, object actual, string message)
+		{
+			if (expected == null)
+			{
+				if (actual == null)
+					return;
+				else
+					throw new ArgumentNullException("expected");
+			}
+			if (actual == null)
+				throw new ArgumentNullException("actual");
+
+			Type expectedType = expected.GetType();
+			Type actualType = actual.GetType();
+
+			if (expectedType != actualType)
+			{
+				string error =
+					"The objects cannot be value equal because they are of types "
+					+ expectedType.FullName + " and " + actualType.FullName + "."
+					+ Environment.NewLine + message;
+				
+				throw new AssertionException(error);
+			}
+
+			PropertyInfo[] expectedProperties = expectedType.GetProperties();
+			PropertyInfo[] actualProperties = actualType.GetProperties();
+			CollectionAssert.AreEqual(expectedProperties, actualProperties);
+
+			foreach (PropertyInfo property in expectedProperties)
+			{
+				object expectedPropertyValue = null;
+				object actualPropertyValue = null;
+
+				expectedPropertyValue = property.GetValue(expected, null);
+				actualPropertyValue = property.GetValue(actual, null);
+
+				Type propertyType = property.PropertyType;
+
+				if (property.CanWrite && property.CanRead)
+				{
+					// Can edit property OK.
+					// Check that value in actual is same/equivalent
+
+					if (propertyType.IsValueType || propertyType == typeof(string))
+					{
+						string info = "Property name: " + property.Name + Environment.NewLine + message;
+						Assert.AreEqual(expectedPropertyValue, actualPropertyValue, info);
+					}
+					else
+					{
+						// Check that the corresponding fields are value equal (some recursion going on here!)
+						string info = "Property name: " + property.Name + Environment.NewLine + message;
+						AreValueEqual(expectedPropertyValue, actualPropertyValue, info);
+					}
+				}
+				else if (TypeHelper.IsSubclassOfRawGeneric(typeof(Collection<>), propertyType))
+				{
+					ICollection expectedCollection = (ICollection)expectedPropertyValue;
+					ICollection actualCollection = (ICollection)actualPropertyValue;
+
+					if (expectedCollection.Count != actualCollection.Count)
+					{
+						string error =
+							"Property name: " + property.Name
+							+ ". Expected collection length " + expectedCollection.Count
+							+ " but was " + actualCollection.Count + ". "
+							+ message;
+						
+						throw new AssertionException(error);
+					}
+
+					// Collections must be value-equal. Do not require reference equality.
+					IEnumerable expectedIEnumerable = (IEnumerable)expectedPropertyValue;
+					IEnumerable actualIEnumerable = (IEnumerable)actualPropertyValue;
+
+					IEnumerator expectedEnumerator = expectedIEnumerable.GetEnumerator();
+					IEnumerator actualEnumerator = actualIEnumerable.GetEnumerator();
+
+					int index = 0;
+
+					while (expectedEnumerator.MoveNext())
+					{
+						actualEnumerator.MoveNext();
+						index++;
+						string info =
+							"Property name: " + property.Name
+							+ ". Difference at index " + index + ". "
+							+ message;
+
+						AreValueEqual(expectedEnumerator.Current, actualEnumerator.Current, info);
+					}
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace NUnit.Extensions
+{
+	[AttributeUsage(AttributeTargets.Class)]
+	public sealed class TestFixtureForStaticClassAttribute : Attribute
+	{
+	}
+}
