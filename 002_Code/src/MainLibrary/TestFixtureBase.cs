@@ -570,7 +570,7 @@ namespace NUnit.Extensions
                 {
                     TypeNameMatch match = QualityOfTestFixtureName(testFixture, typeBeingTested);
 
-                    if (match != TypeNameMatch.NotFound)
+                    if (match != TypeNameMatch.None)
                     {
                         return new GetTestFixtureResults(typeBeingTested, testFixture,
                                                          TypeParameterMatch.TypeBeingTestedIsStatic, match);

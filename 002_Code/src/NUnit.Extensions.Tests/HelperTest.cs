@@ -86,6 +86,19 @@ namespace NUnit.Extensions.Tests
 			ReportEnd();
 		}
 
+		[Test]
+		public void GetTestFixtureGivesEachStaticClassItsOwnFixture()
+		{
+			ReportStart();
+			foreach (Type type in new[] { typeof(Celsius), typeof(Fahrenheit) })
+			{
+				GetTestFixtureResults result = GetTestFixture(type);
+				Assert.AreEqual(type.Name + "Test", result.TestFixture.Name);
+				Assert.AreEqual(TypeNameMatch.Correct, result.NameMatch);
+			}
+			ReportEnd();
+		}
+
 		public class Base
 		{
 			private int _count;
@@ -99,6 +112,19 @@ namespace NUnit.Extensions.Tests
 			private Derived(string label) { Label = label; }
 			private int Twice(int value) { return 2 * value; }
 		}
+
+		private static class Celsius { }
+
+		private static class Fahrenheit { }
+
+		/// <summary>
+		/// Fixtures for the static classes above; NUnit does not run them.
+		/// </summary>
+		[TestFixture, TestFixtureForStaticClass]
+		private abstract class CelsiusTest : TestFixtureBase { }
+
+		[TestFixture, TestFixtureForStaticClass]
+		private abstract class FahrenheitTest : TestFixtureBase { }
 
 		/// <summary>
 		/// A fixture for the types of NUnit.Extensions, which have none; NUnit does not run it.
