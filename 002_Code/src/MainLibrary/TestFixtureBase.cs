@@ -234,7 +234,14 @@ namespace NUnit.Extensions
                     {
                         if (dll.EndsWith(".dll"))
                         {
-                            assemblies.Add(Assembly.LoadFile(dll));
+                            try
+                            {
+                                assemblies.Add(Assembly.LoadFrom(dll));
+                            }
+                            catch (BadImageFormatException)
+                            {
+                                // A native library, which holds no test fixtures
+                            }
                         }
                     }
                     _allLoadedTestFixtures = new Collection<Type>();
@@ -260,6 +267,7 @@ namespace NUnit.Extensions
                             message.AppendLine(loaderException.ToString());
                             message.AppendLine();
                         }
+                        _allLoadedTestFixtures = null;
                         throw new AssertionException(message.ToString());
                     }
                 }
@@ -925,6 +933,7 @@ namespace NUnit.Extensions
             process.StartInfo.FileName = "notepad.exe";
             process.StartInfo.Arguments = path;
             process.Start();
+            process.Dispose();
         }
 
         #endregion Methods

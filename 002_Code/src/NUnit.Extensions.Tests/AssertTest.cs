@@ -52,6 +52,7 @@ namespace NUnit.Extensions.Tests
 			ObjectAssert.AreValueEqual(NewWhole("b"), NewWhole("b"));
 			Assert.Throws<AssertionException>(() => ObjectAssert.AreValueEqual(NewWhole("b"), NewWhole("c")));
 			Assert.Throws<AssertionException>(() => ObjectAssert.AreValueEqual(new Part(), NewWhole("b")));
+			Assert.Throws<AssertionException>(() => ObjectAssert.AreValueEqual(NewWhole("b"), NewWhole("b", "u")));
 			ReportEnd();
 		}
 
@@ -74,10 +75,11 @@ namespace NUnit.Extensions.Tests
 			return bitmap;
 		}
 
-		static Whole NewWhole(string name)
+		static Whole NewWhole(string name, string tag = "t")
 		{
 			Whole whole = new Whole { Part = new Part { Name = "a", Size = 1 } };
 			whole.Parts.Add(new Part { Name = name, Size = 2 });
+			whole.Tags.Add(tag);
 			return whole;
 		}
 
@@ -91,6 +93,7 @@ namespace NUnit.Extensions.Tests
 		{
 			public Part Part { get; set; }
 			public Collection<Part> Parts { get; } = new Collection<Part>();
+			public Collection<string> Tags { get; } = new Collection<string>();
 		}
 	}
 }

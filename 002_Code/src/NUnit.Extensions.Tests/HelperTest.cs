@@ -25,6 +25,7 @@ namespace NUnit.Extensions.Tests
 			Assert.AreEqual(5, helper.GetFieldValue("_count", target));
 			Assert.AreEqual("xy", helper.GetPropertyValue("Label", target));
 			Assert.AreEqual(10, helper.ExecuteMethod("Twice", target, new object[] { 5 }));
+			Assert.IsNull(helper.GetPropertyValue("Label", helper.Construct(typeof(Derived), new[] { typeof(string) }, new object[] { null })));
 			Assert.AreEqual(0, helper.GetEventHandlerIL("Changed", target).Length);
 			target.Changed += (sender, e) => Console.WriteLine(sender);
 			Assert.Greater(helper.GetEventHandlerIL("Changed", target).Length, 0);
@@ -40,6 +41,7 @@ namespace NUnit.Extensions.Tests
 			Assert.Throws<InvalidOperationException>(() => helper.ExecuteMethod("Missing", new Derived(), null));
 			Assert.Throws<InvalidOperationException>(() => helper.GetEventHandlerIL("_count", new Derived()));
 			Assert.Throws<ArgumentException>(() => helper.Construct(typeof(Derived), new[] { typeof(string) }, new object[] { 1 }));
+			Assert.Throws<ArgumentException>(() => helper.Construct(typeof(Derived), new Type[0], new object[] { null }));
 			ReportEnd();
 		}
 

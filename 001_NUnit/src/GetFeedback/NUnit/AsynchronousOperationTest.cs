@@ -675,11 +675,12 @@ namespace GetFeedback.NUnit
             }
 
             bool held = false;
-            operation.Held += delegate
+            EventHandler onHeld = delegate
             {
                 WriteMessage("Held event handled");
                 held = true;
             };
+            operation.Held += onHeld;
 
             target.StartOperation();
             while (!held)
@@ -688,6 +689,7 @@ namespace GetFeedback.NUnit
                 Application.DoEvents();
                 Thread.Sleep(100);
             }
+            operation.Held -= onHeld;
 
         }
 
@@ -706,18 +708,20 @@ namespace GetFeedback.NUnit
             }
 
             bool nudged = false;
-            operation.Nudged += delegate
+            EventHandler onNudged = delegate
             {
                 WriteMessage("Nudged event handled");
                 nudged = true;
             };
+            operation.Nudged += onNudged;
 
             bool canceled = false;
-            operation.Canceled += delegate
+            EventHandler onCanceled = delegate
             {
                 WriteMessage("Canceled event handled");
                 canceled = true;
             };
+            operation.Canceled += onCanceled;
             
             WriteMessage("Calling Nudge on " + operation.ToString());
             operation.Nudge();
@@ -728,6 +732,8 @@ namespace GetFeedback.NUnit
                 Application.DoEvents();
                 Thread.Sleep(100);
             }
+            operation.Nudged -= onNudged;
+            operation.Canceled -= onCanceled;
 
         }
 

@@ -22,10 +22,10 @@ namespace NUnit.Extensions
 				if (actual == null)
 					return;
 				else
-					throw new ArgumentNullException("expected");
+					throw new AssertionException("Expected null but was " + actual + "." + Environment.NewLine + message);
 			}
 			if (actual == null)
-				throw new ArgumentNullException("actual");
+				throw new AssertionException("Expected " + expected + " but was null." + Environment.NewLine + message);
 
 			Type expectedType = expected.GetType();
 			Type actualType = actual.GetType();
@@ -40,6 +40,13 @@ namespace NUnit.Extensions
 				throw new AssertionException(error);
 			}
 
+			// Values and strings, such as the items of a collection, have no properties to compare
+			if (expectedType.IsValueType || expectedType == typeof(string))
+			{
+				Assert.AreEqual(expected, actual, message);
+				return;
+			}
+
 			PropertyInfo[] expectedProperties = expectedType.GetProperties();
 			PropertyInfo[] actualProperties = actualType.GetProperties();
 			CollectionAssert.AreEqual(expectedProperties, actualProperties);
@@ -48,6 +55,10 @@ namespace NUnit.Extensions
 			{
 				object expectedPropertyValue = null;
 				object actualPropertyValue = null;
+
+				// An indexer has no value without an index
+				if (property.GetIndexParameters().Length > 0)
+					continue;
 
 				expectedPropertyValue = property.GetValue(expected, null);
 				actualPropertyValue = property.GetValue(actual, null);

@@ -215,9 +215,9 @@ namespace NUnit.Extensions
 				for (int i = 0; i < arguments.Length; i++)
 				{
 					Type argumentType = argumentTypes[i];
-					Type argumentValueType = arguments[i].GetType();
+					Type argumentValueType = arguments[i] == null ? null : arguments[i].GetType();
 					// Check that the type of the argument value is the argument type or a subclass of it
-					if (!argumentType.IsAssignableFrom(argumentValueType))
+					if (argumentValueType != null && !argumentType.IsAssignableFrom(argumentValueType))
 					{
 						sb.AppendLine("Argument value does not match argument type at index " + i);
 						sb.AppendLine("Argument type:       " + argumentType.FullName );
@@ -235,12 +235,14 @@ namespace NUnit.Extensions
 
 				sb.AppendLine("arguments array:");
 				foreach (object value in arguments)
-					sb.AppendLine("\t" + value.ToString());
+					sb.AppendLine("\t" + value);
 
 				throw new ArgumentException(sb.ToString());
 			}
 
 			ConstructorInfo ci = typeToConstruct.GetConstructor(_bindingFlags, null, CallingConventions.HasThis, argumentTypes, null);
+			if (ci == null)
+				throw new ArgumentException("No constructor of " + typeToConstruct.FullName + " takes the argumentTypes given.", "argumentTypes");
 			object result = ci.Invoke(arguments);
 			return result;
 		}

@@ -24,7 +24,7 @@ namespace NUnit.Extensions
 			if (generic == null)
 				throw new ArgumentNullException("generic");
 
-			while (toCheck != typeof(object))
+			while (toCheck != null && toCheck != typeof(object))
 			{
 				Type toCheckDef = (toCheck.IsGenericType) ? toCheck.GetGenericTypeDefinition() : toCheck;
 				Type genericDef = (generic.IsGenericType) ? generic.GetGenericTypeDefinition() : generic;
@@ -47,7 +47,7 @@ namespace NUnit.Extensions
 			if (type == null)
 				throw new ArgumentNullException("type");
 
-			return type.Namespace.StartsWith("System");
+			return type.Namespace != null && type.Namespace.StartsWith("System");
 		}
 
 		/// <summary>

@@ -27,12 +27,18 @@ namespace NUnit.Extensions
 
 			XmlDiff xd = new XmlDiff(XmlDiffOptions.IgnoreChildOrder);
 
-			bool areSame = xd.Compare(expectedFilename, actualFilename, true, xw);
+			bool areSame;
+			try
+			{
+				areSame = xd.Compare(expectedFilename, actualFilename, true, xw);
+			}
+			finally
+			{
+				File.Delete(expectedFilename);
+				File.Delete(actualFilename);
 
-			File.Delete(expectedFilename);
-			File.Delete(actualFilename);
-
-			xw.Close();
+				xw.Close();
+			}
 
 			if (!areSame)
 			{
