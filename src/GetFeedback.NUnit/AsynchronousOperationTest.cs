@@ -212,9 +212,9 @@ namespace GetFeedback.NUnit
 
             // Check the result of the operation
             Assert.IsTrue(target.OperationCanceled, "Operation canceled");
-            string message1 = "Operation completed. If the operation starts a sub operation, " +
+            string completedMessage = "Operation completed. If the operation starts a sub operation, " +
                 "does it check the CancelRequested property on return from the sub operation?";
-            Assert.IsFalse(target.OperationCompleted, message1);
+            Assert.IsFalse(target.OperationCompleted, completedMessage);
             Assert.IsFalse(target.OperationFailed, "Operation failed");
             Assert.IsTrue(target.Operation.IsDone, "Operation IsDone");
 

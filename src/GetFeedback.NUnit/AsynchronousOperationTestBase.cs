@@ -66,7 +66,7 @@ namespace GetFeedback.NUnit
                 };
 
                 int canceledCount = 0;
-                operation.Canceled += delegate(object e, EventArgs ex)
+                operation.Canceled += delegate(object sender, EventArgs e)
                 {
                     canceledCount++;
                 };

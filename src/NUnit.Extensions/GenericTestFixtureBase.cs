@@ -190,13 +190,13 @@ namespace NUnit.Extensions
 
 		bool TestFixturesForNonStaticClassesDeriveFromGenericTestFixtureBase(StringBuilder sb)
 		{
-			string s =
+			string header =
 				"TestFixturesForNonStaticClassesDeriveFromGenericTestFixtureBase"
 				+ Environment.NewLine +
 				"Test fixtures for the following non-static types do not (directly or indirectly) derive from GenericTestFixtureBase:" + Environment.NewLine +
 				Environment.NewLine;
 
-			sb.Append(s);
+			sb.Append(header);
 
 			bool succeeded = true;
 
@@ -238,15 +238,15 @@ namespace NUnit.Extensions
 			// Climb the test fixture inheritance hierarchy
 			while (baseType != (typeof(Object)))
 			{
-				Type typeChange;
+				Type baseTypeDefinition;
 				if (baseType.IsGenericType)
-					typeChange = baseType.GetGenericTypeDefinition();
+					baseTypeDefinition = baseType.GetGenericTypeDefinition();
 				else
-					typeChange = baseType;
+					baseTypeDefinition = baseType;
 
-				if (typeChange.IsGenericType)
+				if (baseTypeDefinition.IsGenericType)
 				{
-					Type typeDefinition = typeChange.GetGenericTypeDefinition();
+					Type typeDefinition = baseTypeDefinition.GetGenericTypeDefinition();
 					string name = typeDefinition.NameWithoutGenericParameterIndicators();
 					if (name == "GenericTestFixtureBase")
 						return true;
@@ -260,14 +260,14 @@ namespace NUnit.Extensions
 
 		bool TestFixturesAreNamedCorrectly(StringBuilder sb)
 		{
-			string expectedNames =
+			string header =
 				"TestFixturesAreNamedCorrectly: The following test fixtures " +
 				"are not named after the type being tested, followed by the word 'Test':" + Environment.NewLine +
 				Environment.NewLine;
 
-			sb.Append(expectedNames);
+			sb.Append(header);
 
-			bool nameAllIsWell = true;
+			bool succeeded = true;
 
 			foreach (GetTestFixtureResults gtfr in _classesAndTestFixtures)
 			{
@@ -278,17 +278,17 @@ namespace NUnit.Extensions
 				if (gtfr.NameMatch != TypeNameMatch.Correct)
 				{
 					sb.Append(gtfr.ToString(true) + Environment.NewLine);
-					nameAllIsWell = false;
+					succeeded = false;
 				}
 			}
 
-			if (nameAllIsWell)
+			if (succeeded)
 				sb.Append("\tNone :-)");
 
 			sb.Append(Environment.NewLine);
 			sb.Append(Environment.NewLine);
 
-			return nameAllIsWell;
+			return succeeded;
 		}
 
 		private string FailureFileName()

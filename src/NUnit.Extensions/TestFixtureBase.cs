@@ -598,11 +598,11 @@ namespace NUnit.Extensions
         /// found.</returns>
         protected GetTestFixtureResults GetTestFixtureByTypeParameter(Type typeBeingTested)
         {
-            GetTestFixtureResults getTestFixtureByTypeParameter = GetTestFixtureByTypeParameter(typeBeingTested, TypeParameterMatch.Yes);
+            GetTestFixtureResults result = GetTestFixtureByTypeParameter(typeBeingTested, TypeParameterMatch.Yes);
 
-            if (getTestFixtureByTypeParameter != null)
+            if (result != null)
             {
-                return getTestFixtureByTypeParameter;
+                return result;
             }
             else
             {
@@ -648,22 +648,22 @@ namespace NUnit.Extensions
         /// found.</returns>
         protected GetTestFixtureResults GetTestFixtureByName(Type typeBeingTested)
         {
-            GetTestFixtureResults getTestFixture = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Correct);
-            if (getTestFixture != null)
+            GetTestFixtureResults result = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Correct);
+            if (result != null)
             {
-                return getTestFixture;
+                return result;
             }
 
-            getTestFixture = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Good);
-            if (getTestFixture != null)
+            result = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Good);
+            if (result != null)
             {
-                return getTestFixture;
+                return result;
             }
 
-            getTestFixture = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Poor);
-            if (getTestFixture != null)
+            result = GetTestFixtureByName(typeBeingTested, TypeNameMatch.Poor);
+            if (result != null)
             {
-                return getTestFixture;
+                return result;
             }
 
             return new GetTestFixtureResults(typeBeingTested, null, TypeParameterMatch.NotFound, TypeNameMatch.NotFound);

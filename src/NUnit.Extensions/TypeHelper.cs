@@ -80,10 +80,10 @@ namespace NUnit.Extensions
 			if (theType == null)
 				throw new ArgumentNullException("theType");
 
-			ConstructorInfo[] constuctors =
+			ConstructorInfo[] constructors =
 				theType.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 			
-			if (constuctors.Length == 0 && !theType.IsGenericType) 
+			if (constructors.Length == 0 && !theType.IsGenericType) 
 				return true;
 
 			return false;
