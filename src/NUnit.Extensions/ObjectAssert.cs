@@ -53,15 +53,12 @@ namespace NUnit.Extensions
 
 			foreach (PropertyInfo property in expectedProperties)
 			{
-				object expectedPropertyValue = null;
-				object actualPropertyValue = null;
-
 				// An indexer has no value without an index
 				if (property.GetIndexParameters().Length > 0)
 					continue;
 
-				expectedPropertyValue = property.GetValue(expected, null);
-				actualPropertyValue = property.GetValue(actual, null);
+				object expectedPropertyValue = property.GetValue(expected, null);
+				object actualPropertyValue = property.GetValue(actual, null);
 
 				Type propertyType = property.PropertyType;
 
@@ -99,11 +96,8 @@ namespace NUnit.Extensions
 					}
 
 					// Collections must be value-equal. Do not require reference equality.
-					IEnumerable expectedIEnumerable = (IEnumerable)expectedPropertyValue;
-					IEnumerable actualIEnumerable = (IEnumerable)actualPropertyValue;
-
-					IEnumerator expectedEnumerator = expectedIEnumerable.GetEnumerator();
-					IEnumerator actualEnumerator = actualIEnumerable.GetEnumerator();
+					IEnumerator expectedEnumerator = expectedCollection.GetEnumerator();
+					IEnumerator actualEnumerator = actualCollection.GetEnumerator();
 
 					int index = 0;
 

@@ -178,8 +178,7 @@ namespace NUnit.Extensions
 
 			MethodInfo mi = GetMethod(name, target.GetType());
 			
-			object result = mi.Invoke(target, parameters);
-			return result;
+			return mi.Invoke(target, parameters);
 		}
 
 		/// <returns>A instance of a type under test</returns>
@@ -243,8 +242,7 @@ namespace NUnit.Extensions
 			ConstructorInfo ci = typeToConstruct.GetConstructor(_bindingFlags, null, CallingConventions.HasThis, argumentTypes, null);
 			if (ci == null)
 				throw new ArgumentException("No constructor of " + typeToConstruct.FullName + " takes the argumentTypes given.", "argumentTypes");
-			object result = ci.Invoke(arguments);
-			return result;
+			return ci.Invoke(arguments);
 		}
 
 		/// <returns>A MethodInfo instance for the specified method name on the specified type</returns>

@@ -90,8 +90,7 @@ namespace NUnit.Extensions
             Collection<string> namesOfInvalidTestFixtures = new Collection<string>();
 
             // Loop through all the test fixture types that have been loaded in this app domain...
-            Collection<Type> allLoadedTestFixtures = AllLoadedTestFixtures;
-            foreach (Type type in allLoadedTestFixtures)
+            foreach (Type type in AllLoadedTestFixtures)
             {
                 if (IsTestFixture(type) &&
                     (!type.IsSubclassOf(typeof(TestFixtureBase))))
